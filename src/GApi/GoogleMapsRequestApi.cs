@@ -118,14 +118,14 @@ namespace GoogleParser.GApi
             // assigned them.
             async Task<dynamic> SearchNearby(CancellationToken cancellationToken)
             {
-                return await GetAndCheckApiError(Util.Invariant($"https://maps.googleapis.com/maps/api/place/nearbysearch/json?location={coords.Item1},{coords.Item2}&keyword={tempquery}&radius={tempdistance}&key={token}"), cancellationToken);
+                return await GetAndCheckApiError(Util.Invariant($"{Properties.Settings.Default.MapsApiUrl}/place/nearbysearch/json?location={coords.Item1},{coords.Item2}&keyword={tempquery}&radius={tempdistance}&key={token}"), cancellationToken);
             }
 
             // A follow-up page needs only the page token and key; the location and keyword are
             // carried by the token.
             async Task<dynamic> SearchNextPage(string pagetoken, CancellationToken cancellationToken)
             {
-                return await GetAndCheckApiError(Util.Invariant($"https://maps.googleapis.com/maps/api/place/nearbysearch/json?pagetoken={pagetoken}&key={token}"), cancellationToken);
+                return await GetAndCheckApiError(Util.Invariant($"{Properties.Settings.Default.MapsApiUrl}/place/nearbysearch/json?pagetoken={pagetoken}&key={token}"), cancellationToken);
             }
 
             return new AsyncEnumerable<GPage>(async @yield =>
@@ -203,7 +203,7 @@ namespace GoogleParser.GApi
         private async Task<(double, double)> GetPlace(string address, string gtoken, CancellationToken cancellationToken = default)
         {
             var html = HttpUtility.UrlEncode(address);
-            var response = await GetAndCheckApiError($"https://maps.googleapis.com/maps/api/geocode/json?sensor=false&address={html}&key={gtoken}",cancellationToken);
+            var response = await GetAndCheckApiError($"{Properties.Settings.Default.MapsApiUrl}/geocode/json?sensor=false&address={html}&key={gtoken}",cancellationToken);
             // Only the first geocoding match is used; with status OK the results array is expected
             // to be non-empty.
             return ((double)response.results[0].geometry.location.lat, (double)response.results[0].geometry.location.lng);
@@ -212,7 +212,7 @@ namespace GoogleParser.GApi
         public async Task<GPage> UpdateGPage(GPage page, string token, CancellationToken cancellationToken = default)
         {
             // language=en asks for the details text in English.
-            var response = await GetAndCheckApiError($"https://maps.googleapis.com/maps/api/place/details/json?placeid={page.Id}&language=en&key={token}", cancellationToken);
+            var response = await GetAndCheckApiError($"{Properties.Settings.Default.MapsApiUrl}/place/details/json?placeid={page.Id}&language=en&key={token}", cancellationToken);
 
             var result = response.result;
 

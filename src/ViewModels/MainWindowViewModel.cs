@@ -20,7 +20,6 @@ using GoogleParser.Models;
 using GoogleParser.Properties;
 using GoogleParser.Views;
 using Microsoft.Win32;
-using WpfUpdater;
 using Screen = Caliburn.Micro.Screen;
 
 namespace GoogleParser.ViewModels

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace GoogleParser.Views
+{
+    public partial class RegisterKeyWindowView : Window
+    {
+        public RegisterKeyWindowView()
+        {
+            InitializeComponent();
+        }
+    }
+}
