@@ -76,7 +76,7 @@ namespace GoogleParser.GApi
 			{
 				WebProxy = new WebProxy();
 
-				WebProxy.Address = new Uri(string.Format("{0}:{1}", proxy.Host, proxy.Port));
+				WebProxy.Address = new UriBuilder(proxy.Host) { Port = proxy.Port }.Uri;
 
 				WebProxy.BypassProxyOnLocal = false;
 

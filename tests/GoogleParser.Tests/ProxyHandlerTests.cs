@@ -31,6 +31,10 @@ namespace GoogleParser.Tests
             Assert.Equal(0, handler.CurrentProxyNumber);
             Assert.Equal(new Uri("http://first.example:8080"), handler.WebProxy.Address);
             Assert.True(handler.WebProxy.UseDefaultCredentials);
+
+            // A host typed without a scheme, as the settings window takes it, is an HTTP proxy.
+            handler.SetProxies(new List<Proxy> { new Proxy { Host = "127.0.0.1", Port = 3128 } });
+            Assert.Equal(new Uri("http://127.0.0.1:3128"), handler.WebProxy.Address);
         }
 
         [Fact]
