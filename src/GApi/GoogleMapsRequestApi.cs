@@ -172,6 +172,8 @@ namespace GoogleParser.GApi
                     foreach (var data in results)
                     {
                         @yield.CancellationToken.ThrowIfCancellationRequested();
+                        // At most count places are yielded, so no details are requested beyond them.
+                        if (count-- == 0) return;
                         var gpage = new GPage
                         {
                             Id = data.place_id,
@@ -314,8 +316,9 @@ namespace GoogleParser.GApi
             {
                 // The linked token cancels on whichever comes first: the caller's token or the
                 // secondstomail timeout.
-                var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(TimeSpan.FromSeconds(secondstomail)).Token,ctoken);
-                await Throw(cancellationTokenSource.Token);
+                using (var timeoutTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(secondstomail)))
+                using (var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutTokenSource.Token,ctoken))
+                    await Throw(cancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
             {

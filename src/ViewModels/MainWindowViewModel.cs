@@ -337,57 +337,68 @@ namespace GoogleParser.ViewModels
                                 // A linked source, so the enumeration ends either on Stop or when
                                 // this search cancels it locally.
                                 var enumeratorTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
-                                await pageenumerator.ForEachAsync(async p =>
+                                try
                                 {
-                                    // Cancelling here stops the enumeration after the current
-                                    // page, which is still processed.
-                                    if (LimitReached)
+                                    await pageenumerator.ForEachAsync(async p =>
                                     {
-                                        enumeratorTokenSource.Cancel();
-                                    }
-                                    if (UseVerifiedToken)
-                                    {
-                                        lastDayRequestsTimes.Add(DateTime.Now);
-                                    }
-
-                                    // Failures during e-mail lookup are ignored, so one page
-                                    // cannot stop the run.
-                                    if (ExtractEmails)
-                                    {
-                                        try
+                                        // Cancelling here stops the enumeration after the current
+                                        // page, which is still processed.
+                                        if (LimitReached)
                                         {
-                                            await GoogleMapsApi.GetEmail(p, Token, TimeForParseEmail, token);
+                                            enumeratorTokenSource.Cancel();
                                         }
-                                        catch { }
-                                    }
-
-                                    // Adds only pages not already in the table while quota
-                                    // remains. Pages is bound to the grid, so the add goes through
-                                    // the dispatcher.
-                                    if (!Pages.Contains(p) && LeftToParse != 0 && (MaxUserCount - i != 0))
-                                    {
-                                        savepages.Add(p);
-                                        Application.Current.Dispatcher.Invoke(() =>
+                                        if (UseVerifiedToken)
                                         {
-                                            Pages.Add(p);
-                                        });
-                                    }
+                                            lastDayRequestsTimes.Add(DateTime.Now);
+                                        }
 
-                                    // The moment the table reaches MaxParseCount, this exception
-                                    // leaves both loops and reaches the outer handler.
-                                    if (LeftToParse == 0)
-                                        throw new LimitReachedException();
+                                        // Failures during e-mail lookup are ignored, so one page
+                                        // cannot stop the run.
+                                        if (ExtractEmails)
+                                        {
+                                            try
+                                            {
+                                                await GoogleMapsApi.GetEmail(p, gtoken, TimeForParseEmail, token);
+                                            }
+                                            catch { }
+                                        }
+
+                                        // Adds only pages not already in the table while quota
+                                        // remains. Pages is bound to the grid, so the add goes through
+                                        // the dispatcher.
+                                        if (!Pages.Contains(p) && LeftToParse != 0 && (MaxUserCount - i != 0))
+                                        {
+                                            savepages.Add(p);
+                                            Application.Current.Dispatcher.Invoke(() =>
+                                            {
+                                                Pages.Add(p);
+                                            });
+                                        }
+
+                                        // The moment the table reaches MaxParseCount, this exception
+                                        // leaves both loops and reaches the outer handler.
+                                        if (LeftToParse == 0)
+                                            throw new LimitReachedException();
 
 
-                                    // i is compared before it is incremented. With MaxUserCount 2,
-                                    // pages 1 and 2 are added, and page 3 is skipped by the check
-                                    // above and cancels the enumeration.
-                                    if ((MaxUserCount - (i++)) == 0)
-                                    {
-                                        enumeratorTokenSource.Cancel();
-                                    }
-                                    token.ThrowIfCancellationRequested();
-                                }, enumeratorTokenSource.Token);
+                                        // i is compared before it is incremented. With MaxUserCount 2,
+                                        // pages 1 and 2 are added, and page 3 is skipped by the check
+                                        // above and cancels the enumeration.
+                                        if ((MaxUserCount - (i++)) == 0)
+                                        {
+                                            enumeratorTokenSource.Cancel();
+                                        }
+                                        token.ThrowIfCancellationRequested();
+                                    }, enumeratorTokenSource.Token);
+                                }
+                                // A local cancel ends only this search; a cancel from Stop still ends the run.
+                                catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                                {
+                                }
+                                finally
+                                {
+                                    enumeratorTokenSource.Dispose();
+                                }
 
                                 // After a search finishes, a reached daily limit ends the whole
                                 // run with a message.
@@ -447,7 +458,7 @@ namespace GoogleParser.ViewModels
                 return;
             }
 
-            var dialog = new SaveFileDialog() { Filter = "CSV|.csv" };
+            var dialog = new SaveFileDialog() { Filter = "CSV|*.csv" };
             if (dialog.ShowDialog() != true)
                 return;
 
