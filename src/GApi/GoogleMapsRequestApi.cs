@@ -110,15 +110,15 @@ namespace GoogleParser.GApi
             if (distance == 0) distance = 50000;
             // Invariant culture keeps the decimal point as a dot in the query string, for example
             // 1500.5 rather than 1500,5.
-            var tempdistance = distance.ToString(CultureInfo.InvariantCulture);
-            var tempquery = HttpUtility.UrlEncode(query);
+            var radius = distance.ToString(CultureInfo.InvariantCulture);
+            var keyword = HttpUtility.UrlEncode(query);
             (double, double) coords = default;
 
             // Reads the captured coords, so it must only run after the geocoding step below has
             // assigned them.
             async Task<dynamic> SearchNearby(CancellationToken cancellationToken)
             {
-                return await GetAndCheckApiError(Util.Invariant($"{Properties.Settings.Default.MapsApiUrl}/place/nearbysearch/json?location={coords.Item1},{coords.Item2}&keyword={tempquery}&radius={tempdistance}&key={token}"), cancellationToken);
+                return await GetAndCheckApiError(Util.Invariant($"{Properties.Settings.Default.MapsApiUrl}/place/nearbysearch/json?location={coords.Item1},{coords.Item2}&keyword={keyword}&radius={radius}&key={token}"), cancellationToken);
             }
 
             // A follow-up page needs only the page token and key; the location and keyword are
@@ -136,7 +136,7 @@ namespace GoogleParser.GApi
                 // Fetches the first page when withParams is true and otherwise the page named by
                 // pagetoken. It stores the results and the next token in the enclosing variables
                 // that drive the loop below.
-                async Task TempFunc(bool withParams)
+                async Task LoadPage(bool withParams)
                 {
                     try
                     {
@@ -166,7 +166,7 @@ namespace GoogleParser.GApi
                     return;
                 }
 
-                await TempFunc(true);
+                await LoadPage(true);
                 while (results != null)
                 {
                     foreach (var data in results)
@@ -183,8 +183,7 @@ namespace GoogleParser.GApi
                         // Each place gets its own details request before it is yielded, so a
                         // consumer receives filled records one at a time, at the cost of one extra
                         // request per result.
-                        var x = await UpdateGPage(gpage, token, @yield.CancellationToken);
-                        await @yield.ReturnAsync(x);
+                        await @yield.ReturnAsync(await UpdateGPage(gpage, token, @yield.CancellationToken));
                     }
 
                     // Without a next page token, results is cleared so the while loop ends after
@@ -192,7 +191,7 @@ namespace GoogleParser.GApi
                     if (pagetoken != null)
                     {
                         @yield.CancellationToken.ThrowIfCancellationRequested();
-                        await TempFunc(false);
+                        await LoadPage(false);
                     }
                     else
                     {
@@ -204,8 +203,8 @@ namespace GoogleParser.GApi
 
         private async Task<(double, double)> GetPlace(string address, string gtoken, CancellationToken cancellationToken = default)
         {
-            var html = HttpUtility.UrlEncode(address);
-            var response = await GetAndCheckApiError($"{Properties.Settings.Default.MapsApiUrl}/geocode/json?sensor=false&address={html}&key={gtoken}",cancellationToken);
+            var encodedAddress = HttpUtility.UrlEncode(address);
+            var response = await GetAndCheckApiError($"{Properties.Settings.Default.MapsApiUrl}/geocode/json?sensor=false&address={encodedAddress}&key={gtoken}",cancellationToken);
             // Only the first geocoding match is used; with status OK the results array is expected
             // to be non-empty.
             return ((double)response.results[0].geometry.location.lat, (double)response.results[0].geometry.location.lng);
@@ -271,7 +270,7 @@ namespace GoogleParser.GApi
                 return false;
             }
 
-            async Task<(bool, List<Uri>)> ThrowForeachUrl(Uri nexturl, CancellationToken canceltoken)
+            async Task<(bool, List<Uri>)> CheckPage(Uri nexturl, CancellationToken canceltoken)
             {
                 var html = await GetStringAsync(nexturl.AbsoluteUri, canceltoken);
                 if (CheckEmail(html)) return (true, null);
@@ -281,14 +280,14 @@ namespace GoogleParser.GApi
                 var urls = new List<Uri>();
                 foreach (var node in doc.DocumentNode.SelectNodes("//a[@href]") ?? Enumerable.Empty<HtmlNode>())
                 {
-                    var tempnexturl = new Uri(new Uri(mainurl, node.Attributes["href"].Value).GetLeftPart(UriPartial.Path));
+                    var link = new Uri(new Uri(mainurl, node.Attributes["href"].Value).GetLeftPart(UriPartial.Path));
 
                     // Only links on the same host as the website are followed, so the crawl stays
                     // on the business's own site.
-                    if (tempnexturl.Host == mainurl.Host && !alreadycheckedurls.Contains(tempnexturl.AbsolutePath))
+                    if (link.Host == mainurl.Host && !alreadycheckedurls.Contains(link.AbsolutePath))
                     {
-                        urls.Add(tempnexturl);
-                        alreadycheckedurls.Add(tempnexturl.AbsolutePath);
+                        urls.Add(link);
+                        alreadycheckedurls.Add(link.AbsolutePath);
                     }
                 }
 
@@ -298,7 +297,7 @@ namespace GoogleParser.GApi
 
             // Fetches the queued pages in order, adding newly found links to the end of the list,
             // so pages nearer the start page are fetched first.
-            async Task Throw(CancellationToken canceltoken)
+            async Task Crawl(CancellationToken canceltoken)
             {
                 var newurls = new List<Uri>() { mainurl };
                 while (true)
@@ -306,9 +305,9 @@ namespace GoogleParser.GApi
                     for (var i = 0; i < newurls.Count; i++)
                     {
                         canceltoken.ThrowIfCancellationRequested();
-                        var (valuehtml, valueurls) = await ThrowForeachUrl(newurls[i], canceltoken);
-                        if (valuehtml) return;
-                        newurls.AddRange(valueurls);
+                        var (found, links) = await CheckPage(newurls[i], canceltoken);
+                        if (found) return;
+                        newurls.AddRange(links);
                     }
                 }
             }
@@ -318,7 +317,7 @@ namespace GoogleParser.GApi
                 // secondstomail timeout.
                 using (var timeoutTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(secondstomail)))
                 using (var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutTokenSource.Token,ctoken))
-                    await Throw(cancellationTokenSource.Token);
+                    await Crawl(cancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
             {
