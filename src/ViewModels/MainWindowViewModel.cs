@@ -263,31 +263,31 @@ namespace GoogleParser.ViewModels
             List<GPage> savepages = new List<GPage>();
             // Index into the unverified keys; it is shared by all category and location pairs, so
             // once a key is exhausted the later pairs start from the next one.
-            int g = 0;
+            int tokenIndex = 0;
 
             // On OVER_QUERY_LIMIT it moves to the next key and reruns the whole search. With three
             // keys, a failure on key 0 retries with key 1, then key 2, and a failure on key 2
             // propagates because 2 + 1 < 3 is false.
-            async Task TryWithUnverifiedTokens(Func<string, Task> fun, List<string> tokens)
+            async Task TryWithUnverifiedTokens(Func<string, Task> search, List<string> tokens)
             {
                 try
                 {
-                    await fun(tokens[g]);
+                    await search(tokens[tokenIndex]);
                 }
-                catch (GoogleApiException e) when (e.ErrorMessage == "OVER_QUERY_LIMIT" && g + 1 < tokens.Count)
+                catch (GoogleApiException e) when (e.ErrorMessage == "OVER_QUERY_LIMIT" && tokenIndex + 1 < tokens.Count)
                 {
-                    g++;
-                    await TryWithUnverifiedTokens(fun, tokens);
+                    tokenIndex++;
+                    await TryWithUnverifiedTokens(search, tokens);
                 }
             }
 
             // The verified key is used alone, with no rotation.
-            async Task TryWithTokens(Func<string, Task> fun, List<string> tokens)
+            async Task TryWithTokens(Func<string, Task> search, List<string> tokens)
             {
                 if (UseVerifiedToken)
-                    await fun(Token);
+                    await search(Token);
                 else
-                    await TryWithUnverifiedTokens(fun, tokens);
+                    await TryWithUnverifiedTokens(search, tokens);
             }
 
             try
@@ -495,10 +495,9 @@ namespace GoogleParser.ViewModels
                     // Replaces the delimiter with spaces, removes quotes and replaces line breaks,
                     // so every row keeps its column count on one line; with delimiter "," the
                     // value "Main St, 5" becomes "Main St  5".
-                    var headerstrings = exports.Select(property => property.GetValue(p)?.ToString().Replace(delimiter, " ").Replace("\"", "").Replace("\n", " ") ?? "").ToList();
-                    var header = string.Join(delimiter, headerstrings);
+                    var values = exports.Select(property => property.GetValue(p)?.ToString().Replace(delimiter, " ").Replace("\"", "").Replace("\n", " ") ?? "").ToList();
 
-                    csv.AppendLine(header);
+                    csv.AppendLine(string.Join(delimiter, values));
 
                 }
 
@@ -609,18 +608,18 @@ namespace GoogleParser.ViewModels
         public Dictionary<string, string>[] GetPropertiesToValues(GPage[] data)
         {
             var properties = typeof(GPage).GetProperties();
-            var resultstructs = new List<Dictionary<string, string>>();
-            foreach (var property in data)
+            var rows = new List<Dictionary<string, string>>();
+            foreach (var page in data)
             {
                 var dictionary = new Dictionary<string, string>();
                 foreach (var propertyInfo in properties)
                 {
-                    dictionary.Add(propertyInfo.Name, propertyInfo.GetValue(property)?.ToString());
+                    dictionary.Add(propertyInfo.Name, propertyInfo.GetValue(page)?.ToString());
                 }
-                resultstructs.Add(dictionary);
+                rows.Add(dictionary);
             }
 
-            return resultstructs.ToArray();
+            return rows.ToArray();
         }
 
         /// <summary>
@@ -630,14 +629,14 @@ namespace GoogleParser.ViewModels
         /// </summary>
         public async Task SaveData(GPage[] data)
         {
-            var resultstructs = GetPropertiesToValues(data);
-            foreach(var item in resultstructs)
+            var rows = GetPropertiesToValues(data);
+            foreach(var item in rows)
             {
                 item.Add("Date", DateTime.UtcNow.ToString(CultureInfo.InvariantCulture));
                 item.Add("MacAddress", Mac);
             }
 
-            await WELNEVIOApi.SaveData(resultstructs, LocalSettings.DefaultFields.Select(c => c.PropertyName).Concat(new[] { "Date", "MacAddress" }).ToArray(), System.Configuration.ConfigurationManager.ConnectionStrings["connectionString"].ConnectionString, "data");
+            await WELNEVIOApi.SaveData(rows, LocalSettings.DefaultFields.Select(c => c.PropertyName).Concat(new[] { "Date", "MacAddress" }).ToArray(), System.Configuration.ConfigurationManager.ConnectionStrings["connectionString"].ConnectionString, "data");
 
         }
     }
