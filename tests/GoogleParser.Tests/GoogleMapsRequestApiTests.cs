@@ -1,5 +1,5 @@
 /*
- * The search and e-mail jobs through GoogleMapsRequestApi as MainWindowViewModel joins it, against
+ * Searching and the e-mail lookup through GoogleMapsRequestApi as MainWindowViewModel joins it, against
  * the maps stand-in (stubs/MapsServer) hosted in this run on a free port, three results a page.
  */
 using System;
